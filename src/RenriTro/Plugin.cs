@@ -137,7 +137,7 @@ namespace RenriTro
 
         internal static bool IsAdmin() { return !BlessAdminOnly.Value || (Console.instance != null && Console.instance.IsCheatsEnabled()); }
 
-        static GameObject Holder()
+        internal static GameObject Holder()
         {
             if (s_holder == null) { s_holder = new GameObject("RenriTro_Prefabs"); s_holder.SetActive(false); UnityEngine.Object.DontDestroyOnLoad(s_holder); }
             return s_holder;
