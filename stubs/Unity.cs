@@ -78,7 +78,6 @@ namespace UnityEngine
         internal bool m_active = true;
         public int layer;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -194,8 +193,6 @@ namespace UnityEngine
         readonly List<Transform> m_children = new List<Transform>();
 
         public Transform parent => m_parent;
-        public int childCount => m_children.Count;
-        public Transform GetChild(int index) { return m_children[index]; }
         public IEnumerator GetEnumerator() { return m_children.ToArray().GetEnumerator(); }
 
         public Matrix4x4 localToWorldMatrix => (m_parent != null ? m_parent.localToWorldMatrix : Matrix4x4.identity) * Matrix4x4.TRS(localPosition, localRotation, localScale);

@@ -7,7 +7,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum GraphicsDeviceType { Null = 4, OpenGLCore = 17, Vulkan = 21 }
+    public enum GraphicsDeviceType { Null = 4, Vulkan = 21 }
     public enum ShadowCastingMode { Off, On }
     public enum IndexFormat { UInt16, UInt32 }
 }

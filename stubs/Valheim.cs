@@ -308,7 +308,7 @@ public class SE_Stats : StatusEffect
 
 public class Skills : MonoBehaviour
 {
-    public enum SkillType { None, Swords, Knives, Clubs }
+    public enum SkillType { None }
 }
 
 public interface Hoverable
@@ -328,7 +328,7 @@ public class Localization
 public class EffectArea : MonoBehaviour
 {
     [Flags]
-    public enum Type { None = 0, Heat = 1, Fire = 2, PlayerBase = 4, Burning = 8, Teleport = 16, NoMonsters = 32 }
+    public enum Type { None = 0, PlayerBase = 4, NoMonsters = 32 }
 
     public Type m_type;
 }
