@@ -193,7 +193,8 @@ namespace UnityEngine
         readonly List<Transform> m_children = new List<Transform>();
 
         public Transform parent => m_parent;
-        public IEnumerator GetEnumerator() { return m_children.ToArray().GetEnumerator(); }
+        // Live, as in Unity: a child removed while enumerating shifts the next one into its index.
+        public IEnumerator GetEnumerator() { for (int i = 0; i < m_children.Count; i++) yield return m_children[i]; }
 
         public Matrix4x4 localToWorldMatrix => (m_parent != null ? m_parent.localToWorldMatrix : Matrix4x4.identity) * Matrix4x4.TRS(localPosition, localRotation, localScale);
         public Matrix4x4 worldToLocalMatrix =>

@@ -308,7 +308,7 @@ public class SE_Stats : StatusEffect
 
 public class Skills : MonoBehaviour
 {
-    public enum SkillType { None }
+    public enum SkillType { None, All }
 }
 
 public interface Hoverable

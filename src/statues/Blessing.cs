@@ -79,8 +79,8 @@ namespace RenriTro
       se.m_speedModifier          = b.Values.TryGetValue("speed",      out v) ? v : 0f;
       se.m_raiseSkillModifier     = b.Values.TryGetValue("skillgain",  out v) ? v : 0f;
       se.m_damageModifier         = b.Values.TryGetValue("damage",     out v) ? v : 0f;
-      se.m_raiseSkill             = Skills.SkillType.None;
-      se.m_modifyAttackSkill      = Skills.SkillType.None;
+      se.m_raiseSkill             = Skills.SkillType.All;
+      se.m_modifyAttackSkill      = Skills.SkillType.All;
       se.m_skillLevel             = Skills.SkillType.None;
       se.m_skillLevel2            = Skills.SkillType.None;
       return se;

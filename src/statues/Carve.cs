@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using BepInEx.Configuration;
 using UnityEngine;
 
@@ -153,7 +154,7 @@ namespace RenriTro
       float radius = Plugin.PlinthRadius.Value > 0f ? Plugin.PlinthRadius.Value : feet * scale + 0.5f;
       float plinth = Plugin.PlinthHeight.Value;
 
-      foreach (Transform old in piece.transform)
+      foreach (Transform old in piece.transform.Cast<Transform>().ToList())
         if (old.name == FigureName || old.name == PlinthName) UnityEngine.Object.DestroyImmediate(old.gameObject);
       Material stone = Stone(Plugin.Material, "Material");
       bool carved = Plugin.Finish.Value.Equals("Carved", StringComparison.OrdinalIgnoreCase) && Plugin.Detail.Value > 0f;

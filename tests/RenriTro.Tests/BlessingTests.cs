@@ -15,7 +15,8 @@ namespace RenriTro.Tests
     {
       var stride = (SE_Stats)ObjectDB.instance.GetStatusEffect("VS_stride".GetStableHashCode());
       Assert.Equal((0.1f, 100f, 1f), (stride.m_speedModifier, stride.m_addMaxCarryWeight, stride.m_healthRegenMultiplier));
-      Assert.Equal(0.5f, ((SE_Stats)ObjectDB.instance.GetStatusEffect("VS_wisdom".GetStableHashCode())).m_raiseSkillModifier);
+      var wisdom = (SE_Stats)ObjectDB.instance.GetStatusEffect("VS_wisdom".GetStableHashCode());
+      Assert.Equal((0.5f, Skills.SkillType.All, Skills.SkillType.All), (wisdom.m_raiseSkillModifier, wisdom.m_raiseSkill, wisdom.m_modifyAttackSkill));
 
       StatueBuff sb = Game.Place("ForestTroll", new Vector3(0f, 0f, 5f));
       Game.Admin(true);

@@ -150,6 +150,7 @@ namespace RenriTro.Tests
         Assert.Equal("attack@50%", sb.m_pose);
         Game.Run("vstatue size 1.4");
         Assert.Equal(14f, Game.FigureBox(sb.gameObject).size.y, 3);
+        Assert.Equal(new[] { "figure", "plinth" }, sb.transform.Cast<Transform>().Select(t => t.name).Where(n => n == "figure" || n == "plinth"));
         Game.Run("vstatue pose save");
         Assert.Equal("ForestTroll:Troll:A forest troll:1.4:attack@50%", Plugin.Figures.Value);
         Assert.Contains("Figures = ForestTroll:Troll:A forest troll:1.4:attack@50%\n", Game.ConfigText);
