@@ -84,7 +84,7 @@ namespace RenriTro
                     if (Figures.Value.Trim() == old) { Figures.Value = DefaultFigures; Logger.LogInfo("Figures was an old default; moved to the 0.4.1 default."); }
                 }
                 // Drop retired statues (configs name them whole).
-                var keepKeep = new System.Collections.Generic.List<string>();
+                var kept = new List<string>();
                 int dropped = 0;
                 foreach (string piece in Figures.Value.Split(';'))
                 {
@@ -92,11 +92,11 @@ namespace RenriTro
                     if (s.Length == 0) continue;
                     string key = s.Split(':')[0].Trim();
                     if (Array.Exists(RetiredFigures, r => r.Equals(key, StringComparison.OrdinalIgnoreCase))) { dropped++; continue; }
-                    keepKeep.Add(s);
+                    kept.Add(s);
                 }
                 if (dropped > 0)
                 {
-                    Figures.Value = string.Join("; ", keepKeep.ToArray());
+                    Figures.Value = string.Join("; ", kept.ToArray());
                     Config.Save();
                     Logger.LogInfo("Figures: retired " + dropped + " creature-carved statue(s) (0.4.0: Odin + the two Guardians only).");
                 }
@@ -151,7 +151,7 @@ namespace RenriTro
 
         internal static GameObject FindPrefab(ObjectDB db, ZNetScene zs, string name)
         {
-            if (zs != null) { GameObject g0 = zs.GetPrefab(name); if (g0 != null) return g0; }
+            if (zs != null) { GameObject prefab = zs.GetPrefab(name); if (prefab != null) return prefab; }
             foreach (GameObject o in db.m_items)
             {
                 ItemDrop d = o != null ? o.GetComponent<ItemDrop>() : null;
@@ -216,8 +216,8 @@ namespace RenriTro
                 Note(made + " statues carved.");
             }
 
-            GameObject hammerIt = FindItem(db, "Hammer");
-            PieceTable hammer = hammerIt != null ? hammerIt.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces : null;
+            GameObject hammerItem = FindItem(db, "Hammer");
+            PieceTable hammer = hammerItem != null ? hammerItem.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces : null;
             if (hammer != null)
                 foreach (GameObject src in s_pieces.Values) if (!hammer.m_pieces.Contains(src)) hammer.m_pieces.Add(src);
             OnZNetScene(zs);
@@ -257,7 +257,7 @@ namespace RenriTro
             string act = args.Args.Length > 1 ? args.Args[1].ToLowerInvariant() : "info";
             if (act == "list")
             {
-                foreach (Blessing p in s_blessings.Values) args.Context.AddString(p.Name + ": " + p.Describe());
+                foreach (Blessing b in s_blessings.Values) args.Context.AddString(b.Name + ": " + b.Describe());
                 return;
             }
             if (act == "find")
