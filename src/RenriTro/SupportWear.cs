@@ -51,25 +51,25 @@ namespace RenriTro
             {
                 return s_off.Value;
             }
-            bool off = true;
+            bool vanilla;
             try
             {
                 WearNTear reference = Reference();
                 if (reference != null)
                 {
-                    off = reference.m_noSupportWear;
+                    vanilla = reference.m_noSupportWear;
                 }
                 else
                 {
-                    return !off;
+                    return false;
                 }
             }
             catch
             {
-                return !off;
+                return false;
             }
-            s_off = !off;
-            Plugin.Note("support wear: vanilla " + s_referenceName + " m_noSupportWear=" + off + " -> statues use " + s_off.Value + " (off)");
+            s_off = !vanilla;
+            Plugin.Note("support wear: vanilla " + s_referenceName + " m_noSupportWear=" + vanilla + " -> statues use " + s_off.Value + " (off)");
             return s_off.Value;
         }
 
@@ -90,10 +90,10 @@ namespace RenriTro
                 {
                     continue;
                 }
-                WearNTear net = prefab.GetComponent<WearNTear>();
-                if (net != null && net.m_noSupportWear != off)
+                WearNTear wear = prefab.GetComponent<WearNTear>();
+                if (wear != null && wear.m_noSupportWear != off)
                 {
-                    net.m_noSupportWear = off;
+                    wear.m_noSupportWear = off;
                     corrected++;
                 }
             }
