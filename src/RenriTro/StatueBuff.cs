@@ -19,13 +19,13 @@ namespace RenriTro
     bool Valid => m_nview != null && m_nview.IsValid();
 
     // the synced blessing name (written by "vstatue bless"); picked up by all clients
-    internal string Current => Valid ? m_nview.GetZDO().GetString("vs_bless", "") : "";
+    internal string Current => Valid ? m_nview.GetZDO().GetString(Plugin.ZdoBless, "") : "";
 
     internal void SetBlessing(string name)
     {
       if (!Valid) return;
       m_nview.ClaimOwnership();                             // must own the zdo to write it
-      m_nview.GetZDO().Set("vs_bless", name ?? "");
+      m_nview.GetZDO().Set(Plugin.ZdoBless, name ?? "");
     }
 
     void Update()
