@@ -17,7 +17,7 @@ namespace RenriTro
         /// <summary>Render one statue to a transparent sprite, or null when there is no graphics device. The caller keeps the stone icon then.</summary>
         internal static Sprite Render(GameObject piece, string key)
         {
-            if (SystemInfo.graphicsDeviceType == UnityEngine.Rendering.GraphicsDeviceType.Null)
+            if (SystemInfo.graphicsDeviceType == GraphicsDeviceType.Null)
             {
                 return null;
             }
